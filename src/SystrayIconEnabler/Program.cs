@@ -104,7 +104,7 @@ namespace SystrayIconEnabler
                 Console.WriteLine("No Run key found for " + Registry.CurrentUser.Name);
                 return; //do nothing;
             }
-            var current = System.Diagnostics.Process.GetCurrentProcess();
+            var current = Process.GetCurrentProcess();
             string name = current.ProcessName;
             string path = current.MainModule.FileName;
             if (autoStart)
@@ -122,7 +122,7 @@ namespace SystrayIconEnabler
 
         static void printHelp()
         {
-            var current = System.Diagnostics.Process.GetCurrentProcess();
+            var current = Process.GetCurrentProcess();
             var assembly = typeof(Program).Assembly;
             string name = current.ProcessName;
             string title = assembly.GetCustomAttribute<AssemblyTitleAttribute>().Title;
